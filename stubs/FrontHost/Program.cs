@@ -70,12 +70,23 @@ namespace FrontHost
 
         public int ShowChooser(string title, IReadOnlyList<string> texts)
         {
+            PrintNumbered(title, texts, "отмена");
+            return IndexOf(Console.ReadLine(), texts.Count);
+        }
+
+        internal static void PrintNumbered(string title, IReadOnlyList<string> texts, string zero)
+        {
             Console.WriteLine(title);
             for (int i = 0; i < texts.Count; i++)
                 Console.WriteLine($"{i + 1} - {texts[i]}");
-            Console.WriteLine("0 - отмена");
+            Console.WriteLine($"0 - {zero}");
+        }
+
+        /// <summary>The index that a typed number from 1 to count stands for; -1 for anything else.</summary>
+        internal static int IndexOf(string line, int count)
+        {
             int number;
-            return int.TryParse(Console.ReadLine(), out number) && number >= 1 && number <= texts.Count ? number - 1 : -1;
+            return int.TryParse(line, out number) && number >= 1 && number <= count ? number - 1 : -1;
         }
     }
 
@@ -101,16 +112,13 @@ namespace FrontHost
             var viewManager = new ConsoleViewManager();
             while (true)
             {
-                Console.WriteLine("Плагины:");
-                for (int i = 0; i < menu.Buttons.Count; i++)
-                    Console.WriteLine($"{i + 1} - {menu.Buttons[i].Caption}");
-                Console.WriteLine("0 - выход");
+                ConsoleViewManager.PrintNumbered("Плагины:", menu.Buttons.Select(button => button.Caption).ToList(), "выход");
                 string line = Console.ReadLine();
-                int number;
                 if (line == null || line.Trim() == "0")
                     break;
-                if (int.TryParse(line, out number) && number >= 1 && number <= menu.Buttons.Count)
-                    menu.Buttons[number - 1].Press(viewManager);
+                int index = ConsoleViewManager.IndexOf(line, menu.Buttons.Count);
+                if (index >= 0)
+                    menu.Buttons[index].Press(viewManager);
             }
             foreach (var plugin in plugins)
                 plugin.Dispose();
