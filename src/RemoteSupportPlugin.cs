@@ -207,7 +207,7 @@ namespace BELSAVEL.RemoteSupport
             {
                 // This is the process name without ".exe", which is the form GetProcessesByName
                 // matches.
-                string processName = "rudesktop-x32";
+                string processName = "RuDesktop";
                 string exePath = @"C:\Program Files\RuDesktop\RuDesktop.exe";
                 
                 string pluginFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);

@@ -81,7 +81,7 @@ public sealed class PluginTests : IDisposable
     [Fact]
     public void RuDesktopKillsTheRunningProgramAndInstallsThePackageWithMsiexec()
     {
-        var program = StartProcessNamed("rudesktop-x32");
+        var program = StartProcessNamed("RuDesktop");
         string msi = Place("rudesktop-x32.msi", "package");
         string record = Path.Combine(_temp, "msiexec-arguments");
         string msiexec = Path.Combine(_temp, "bin", "msiexec.exe");
