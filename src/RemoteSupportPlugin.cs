@@ -113,6 +113,10 @@ namespace BELSAVEL.RemoteSupport
                         {
                             PluginContext.Log.Warn($"Ошибка при завершении {proc.Id}: {ex.Message}");
                         }
+                        finally
+                        {
+                            proc.Dispose();
+                        }
                     }
                     // This pause gives the killed processes a moment to exit before the executable
                     // is started again or reinstalled.
@@ -123,7 +127,7 @@ namespace BELSAVEL.RemoteSupport
                 if (File.Exists(exePath))
                 {
                     PluginContext.Log.Info("Aspia установлен, запускаем...");
-                    Process.Start(exePath);
+                    Process.Start(exePath)?.Dispose();
                     // The installed path returns here, so one press either launches the program or
                     // installs it, never both.
                     return;
@@ -169,7 +173,7 @@ namespace BELSAVEL.RemoteSupport
                         Verb = "runas",
                         WindowStyle = ProcessWindowStyle.Hidden,
                         CreateNoWindow = true
-                    });
+                    })?.Dispose();
                     
                     // Ждем запуска
                     Thread.Sleep(3000);
@@ -188,7 +192,7 @@ namespace BELSAVEL.RemoteSupport
                     UseShellExecute = true,
                     Verb = "runas",
                     WindowStyle = ProcessWindowStyle.Normal
-                });
+                })?.Dispose();
 
                 viewManager.ShowOkPopup("Установка", 
                     "Запущена установка Aspia.\n\n" +
@@ -238,6 +242,10 @@ namespace BELSAVEL.RemoteSupport
                         {
                             PluginContext.Log.Warn($"Ошибка при завершении {proc.Id}: {ex.Message}");
                         }
+                        finally
+                        {
+                            proc.Dispose();
+                        }
                     }
                     // This pause gives the killed processes a moment to exit before the executable
                     // is started again or reinstalled.
@@ -248,7 +256,7 @@ namespace BELSAVEL.RemoteSupport
                 if (File.Exists(exePath))
                 {
                     PluginContext.Log.Info("RuDesktop установлен, запускаем...");
-                    Process.Start(exePath);
+                    Process.Start(exePath)?.Dispose();
                     // The installed path returns here, so one press either launches the program or
                     // installs it, never both.
                     return;
@@ -279,7 +287,7 @@ namespace BELSAVEL.RemoteSupport
                     Verb = "runas",
                     WindowStyle = ProcessWindowStyle.Hidden,
                     CreateNoWindow = true
-                });
+                })?.Dispose();
 
                 viewManager.ShowOkPopup("Установка", 
                     "Запущена установка RuDesktop.\n\n" +
