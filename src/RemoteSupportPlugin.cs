@@ -381,8 +381,8 @@ namespace BELSAVEL.RemoteSupport
                     }
 
                     // Выводим результат
-                    string times_str = string.Join(" ", times.Select(t => t > 0 ? $"{t}мс" : "✗"));
-                    results.Add($"Пакеты: {times_str}");
+                    string packetTimes = string.Join(" ", times.Select(t => t > 0 ? $"{t}мс" : "✗"));
+                    results.Add($"Пакеты: {packetTimes}");
                     
                     // Only successful packets enter the total. A site with no replies adds nothing
                     // to totalSuccess.
