@@ -416,20 +416,17 @@ namespace BELSAVEL.RemoteSupport
                 if (totalSuccess == 0)
                 {
                     results.Add("⚠ Нет подключения к интернету!");
-                    string msg1 = string.Join(Environment.NewLine, results);
-                    viewManager.ShowErrorPopup(msg1);
+                    viewManager.ShowErrorPopup(string.Join(Environment.NewLine, results));
                 }
                 else if (totalSuccess < totalRequests)
                 {
                     results.Add("⚠ Частичная потеря пакетов");
-                    string msg2 = string.Join(Environment.NewLine, results);
-                    viewManager.ShowOkPopup("Проверка интернета", msg2);
+                    viewManager.ShowOkPopup("Проверка интернета", string.Join(Environment.NewLine, results));
                 }
                 else
                 {
                     results.Add("✓ Все пакеты доставлены успешно");
-                    string msg3 = string.Join(Environment.NewLine, results);
-                    viewManager.ShowOkPopup("Проверка интернета", msg3);
+                    viewManager.ShowOkPopup("Проверка интернета", string.Join(Environment.NewLine, results));
                 }
 
                 PluginContext.Log.Info($"Проверка завершена: успешно {totalSuccess} из {totalRequests}");
