@@ -140,9 +140,9 @@ namespace BELSAVEL.RemoteSupport
                 // folder to use.
                 if (!File.Exists(installerPath))
                 {
-                    string errorMsg = $"Установщик Aspia не найден!\n\n" +
+                    string errorMsg = "Установщик Aspia не найден!\n\n" +
                                      $"Положите файл itbservice_2.7.0.exe в папку:\n{pluginFolder}\n\n" +
-                                     $"После этого нажмите кнопку снова.";
+                                     "После этого нажмите кнопку снова.";
                     PluginContext.Log.Error(errorMsg);
                     viewManager.ShowErrorPopup(errorMsg);
                     return;
@@ -267,9 +267,9 @@ namespace BELSAVEL.RemoteSupport
 
                 if (!File.Exists(installerPath))
                 {
-                    string errorMsg = $"Установщик RuDesktop не найден!\n\n" +
+                    string errorMsg = "Установщик RuDesktop не найден!\n\n" +
                                      $"Положите файл rudesktop-x32.msi в папку:\n{pluginFolder}\n\n" +
-                                     $"После этого нажмите кнопку снова.";
+                                     "После этого нажмите кнопку снова.";
                     PluginContext.Log.Error(errorMsg);
                     viewManager.ShowErrorPopup(errorMsg);
                     return;
@@ -315,7 +315,7 @@ namespace BELSAVEL.RemoteSupport
 
                 var results = new List<string>
                 {
-                    $"=== Проверка интернет-соединения ===",
+                    "=== Проверка интернет-соединения ===",
                     $"Время: {DateTime.Now:dd.MM.yyyy HH:mm:ss}",
                     ""
                 };
@@ -397,7 +397,7 @@ namespace BELSAVEL.RemoteSupport
                     }
                     else
                     {
-                        results.Add($"Результат: 0/4 пакетов - хост недоступен");
+                        results.Add("Результат: 0/4 пакетов - хост недоступен");
                     }
                     
                     totalRequests += 4;
